@@ -1,0 +1,9 @@
+namespace PELMEVEL.Cardio.DcpWrapper
+{
+    /// <summary>
+    /// Has no members.
+    /// </summary>
+    internal class General
+    {
+    }
+}
