@@ -7,7 +7,7 @@ using System.Threading;
 using PELMEVEL.Cardio.DCPServer.Common;
 using PELMEVEL.Cardio.DCPServerBL;
 using PELMEVEL.Cardio.DcpWrapper;
-using PELMEVEL.Cardio.General.Logger;
+using static PELMEVEL.Cardio.General.Logger;
 
 namespace PELMEVEL.Cardio.DCPServer {
 	/// <summary>
@@ -262,9 +262,9 @@ namespace PELMEVEL.Cardio.DCPServer {
 			LogNotice(sb.ToString());
 		}
 
-		static void LogNotice(string msg) { Instance.ReportMessage(EMessageLevel.Notice, msg); }
-		static void LogComment(string msg) { Instance.ReportMessage(EMessageLevel.Comment, msg); }
-		static void ReportWarning(string msg) { Instance.ReportMessage(EMessageLevel.Warning, msg); }
+		static void LogNotice(string msg) { Instance.ReportMessage(EMessageLevel.notice, msg); }
+		static void LogComment(string msg) { Instance.ReportMessage(EMessageLevel.info, msg); }
+		static void ReportWarning(string msg) { Instance.ReportMessage(EMessageLevel.warn, msg); }
 		/// <summary>
 		/// A reply marked IsReported is skipped, so one failure is never reported twice.
 		/// </summary>
@@ -272,7 +272,7 @@ namespace PELMEVEL.Cardio.DCPServer {
 			if (reply.IsReported)
 				return;
 
-			Instance.ReportMessage(EMessageLevel.Error, reply.ErrorMessage);
+			Instance.ReportMessage(EMessageLevel.error, reply.ErrorMessage);
 			reply.IsReported = true;
 		}
 

@@ -54,7 +54,7 @@ namespace PELMEVEL.Cardio.DcpSendTestHandler
             {
                 new MimeExtn()
                 {
-                    Format = DcpMimeFormat.text_xml,
+                    Format = DcpMimeFormat.Xml,
                     Extn = ".ecg"
                 }
             };
@@ -62,7 +62,7 @@ namespace PELMEVEL.Cardio.DcpSendTestHandler
             {
                 extnList.Add(new MimeExtn()
                 {
-                    Format = DcpMimeFormat.application_dicom,
+                    Format = DcpMimeFormat.Dicom,
                     Extn = ".sap"
                 });
 
@@ -71,7 +71,7 @@ namespace PELMEVEL.Cardio.DcpSendTestHandler
             {
                 extnList.Add(new MimeExtn()
                 {
-                    Format = DcpMimeFormat.application_pdf,
+                    Format = DcpMimeFormat.Pdf,
                     Extn = ".pdf"
                 });
             }
@@ -92,15 +92,15 @@ namespace PELMEVEL.Cardio.DcpSendTestHandler
             var sb = new StringBuilder();
             sb.AppendLine("HandleRequestToSendTest invoked");
             sb.Append(dcpPatientTestInfo);
-            Logger.DoLog(Logger.EMessageLevel.eMsgLvl_LogMsgAll, sb.ToString());
+            Logger.DoLog(Logger.EMessageLevel.info, sb.ToString());
 
             // Free space is checked against the size announced for the next test, not the actual
             // data, which arrives in a later call.
             var handleFileSpaceReply = CheckFileSpace(nextTestSize);
             if (!handleFileSpaceReply.IsSuccess)
             {
-                Logger.DoLog(Logger.EMessageLevel.eMsgLvl_LogError, handleFileSpaceReply.ErrorMessage);
-                throw new DcpCallbackException(DcpErrorOrigin.eDcpErrorOrigin_Callback,
+                Logger.DoLog(Logger.EMessageLevel.error, handleFileSpaceReply.ErrorMessage);
+                throw new DcpCallbackException(DcpErrorOrigin.Receiver,
                                                handleFileSpaceReply.ErrorCode,
                                                handleFileSpaceReply.ErrorMessage);
             }
@@ -108,8 +108,8 @@ namespace PELMEVEL.Cardio.DcpSendTestHandler
             var formatReply = CheckFormatType(dcpFormatType);
             if (!formatReply.IsSuccess)
             {
-                Logger.DoLog(Logger.EMessageLevel.eMsgLvl_LogError, formatReply.ErrorMessage);
-                throw new DcpCallbackException(DcpErrorOrigin.eDcpErrorOrigin_Callback,
+                Logger.DoLog(Logger.EMessageLevel.error, formatReply.ErrorMessage);
+                throw new DcpCallbackException(DcpErrorOrigin.Receiver,
                                                formatReply.ErrorCode,
                                                formatReply.ErrorMessage);
             }
@@ -117,8 +117,8 @@ namespace PELMEVEL.Cardio.DcpSendTestHandler
             var handlePatientInfoReply = CheckPatientInfo(dcpPatientTestInfo);
             if (!handlePatientInfoReply.IsSuccess)
             {
-                Logger.DoLog(Logger.EMessageLevel.eMsgLvl_LogError, handlePatientInfoReply.ErrorMessage);
-                throw new DcpCallbackException(DcpErrorOrigin.eDcpErrorOrigin_Callback,
+                Logger.DoLog(Logger.EMessageLevel.error, handlePatientInfoReply.ErrorMessage);
+                throw new DcpCallbackException(DcpErrorOrigin.Receiver,
                                                handlePatientInfoReply.ErrorCode,
                                                handlePatientInfoReply.ErrorMessage);
             }
@@ -131,13 +131,13 @@ namespace PELMEVEL.Cardio.DcpSendTestHandler
                 var sbErr = new StringBuilder();
                 sbErr.Append("Test already present");
                 sbErr.Append(string.Format("Unique Id = {0}", duplicateReply.TestDetl.EcgTestId));
-                Logger.DoLog(Logger.EMessageLevel.eMsgLvl_LogWarning, sbErr.ToString());
-                throw new DcpCallbackException(DcpErrorOrigin.eDcpErrorOrigin_Callback,
-                                               DcpErrorCode.eDcpErrorIdTestExists,
+                Logger.DoLog(Logger.EMessageLevel.warn, sbErr.ToString());
+                throw new DcpCallbackException(DcpErrorOrigin.Receiver,
+                                               DcpErrorCode.ClientDuplicateTest,
                                                sbErr.ToString());
             }
 
-            Logger.DoLog(Logger.EMessageLevel.eMsgLvl_LogMsgAll, "HandleRequestToSendTest success");
+            Logger.DoLog(Logger.EMessageLevel.info, "HandleRequestToSendTest success");
         }
 
         /// <summary>
@@ -154,15 +154,15 @@ namespace PELMEVEL.Cardio.DcpSendTestHandler
             var sb = new StringBuilder();
             sb.AppendLine("HandleSendTest invoked");
             sb.Append(dcpPatientTestInfo);
-            Logger.DoLog(Logger.EMessageLevel.eMsgLvl_LogMsgAll, sb.ToString());
+            Logger.DoLog(Logger.EMessageLevel.info, sb.ToString());
 
             // Here the actual payload length is checked, since this call carries the whole test in
             // one go.
             var handleFileSpaceReply = CheckFileSpace((uint)testData.Length);
             if (!handleFileSpaceReply.IsSuccess)
             {
-                Logger.DoLog(Logger.EMessageLevel.eMsgLvl_LogError, handleFileSpaceReply.ErrorMessage);
-                throw new DcpCallbackException(DcpErrorOrigin.eDcpErrorOrigin_Callback,
+                Logger.DoLog(Logger.EMessageLevel.error, handleFileSpaceReply.ErrorMessage);
+                throw new DcpCallbackException(DcpErrorOrigin.Receiver,
                                                handleFileSpaceReply.ErrorCode,
                                                handleFileSpaceReply.ErrorMessage);
             }
@@ -170,8 +170,8 @@ namespace PELMEVEL.Cardio.DcpSendTestHandler
             var formatReply = CheckFormatType(dcpFormatType);
             if (!formatReply.IsSuccess)
             {
-                Logger.DoLog(Logger.EMessageLevel.eMsgLvl_LogError, formatReply.ErrorMessage);
-                throw new DcpCallbackException(DcpErrorOrigin.eDcpErrorOrigin_Callback,
+                Logger.DoLog(Logger.EMessageLevel.error, formatReply.ErrorMessage);
+                throw new DcpCallbackException(DcpErrorOrigin.Receiver,
                                                formatReply.ErrorCode,
                                                formatReply.ErrorMessage);
             }
@@ -182,8 +182,8 @@ namespace PELMEVEL.Cardio.DcpSendTestHandler
             var handlePatientInfoReply = CheckPatientInfo(dcpPatientTestInfo);
             if (!handlePatientInfoReply.IsSuccess)
             {
-                Logger.DoLog(Logger.EMessageLevel.eMsgLvl_LogError, handlePatientInfoReply.ErrorMessage);
-                throw new DcpCallbackException(DcpErrorOrigin.eDcpErrorOrigin_Callback,
+                Logger.DoLog(Logger.EMessageLevel.error, handlePatientInfoReply.ErrorMessage);
+                throw new DcpCallbackException(DcpErrorOrigin.Receiver,
                                                handlePatientInfoReply.ErrorCode,
                                                handlePatientInfoReply.ErrorMessage);
             }
@@ -198,9 +198,9 @@ namespace PELMEVEL.Cardio.DcpSendTestHandler
                     var sbErr = new StringBuilder();
                     sbErr.Append("Test already present");
                     sbErr.Append(string.Format("Unique Id = {0}", duplicateReply.TestDetl.EcgTestId));
-                    Logger.DoLog(Logger.EMessageLevel.eMsgLvl_LogError, sbErr.ToString());
-                    throw new DcpCallbackException(DcpErrorOrigin.eDcpErrorOrigin_Callback,
-                                                   DcpErrorCode.eDcpErrorIdTestExists,
+                    Logger.DoLog(Logger.EMessageLevel.error, sbErr.ToString());
+                    throw new DcpCallbackException(DcpErrorOrigin.Receiver,
+                                                   DcpErrorCode.ClientDuplicateTest,
                                                    sbErr.ToString());
                 }
             }
@@ -213,11 +213,11 @@ namespace PELMEVEL.Cardio.DcpSendTestHandler
             AddMultiTestFile(ecgTest, dcpMimeFormat, testData);
             WriteFiles(ecgTest);
 
-            Logger.DoLog(Logger.EMessageLevel.eMsgLvl_LogMsgAll, "HandleSendTest success: TestId=" + ecgTest.EcgTestId);
+            Logger.DoLog(Logger.EMessageLevel.info, "HandleSendTest success: TestId=" + ecgTest.EcgTestId);
             return new SendTestReply
             {
                 TrackingCode = ecgTest.EcgTestId.ToString(),
-                TrackingCodeType = TrackingCodeType.eTrackingCodeStudyId
+                TrackingCodeType = TrackingCodeType.TestUid
             };
         }
         #endregion
@@ -238,13 +238,13 @@ namespace PELMEVEL.Cardio.DcpSendTestHandler
             var sb = new StringBuilder();
             sb.Append("HandleRequestToSendMultifileTest invoked: ");
             sb.Append(dcpPatientTestInfo);
-            Logger.DoLog(Logger.EMessageLevel.eMsgLvl_LogMsgAll, sb.ToString());
+            Logger.DoLog(Logger.EMessageLevel.info, sb.ToString());
 
             var handleFileSpaceReply = CheckFileSpace(nextTestSize);
             if (!handleFileSpaceReply.IsSuccess)
             {
-                Logger.DoLog(Logger.EMessageLevel.eMsgLvl_LogError, handleFileSpaceReply.ErrorMessage);
-                throw new DcpCallbackException(DcpErrorOrigin.eDcpErrorOrigin_Callback,
+                Logger.DoLog(Logger.EMessageLevel.error, handleFileSpaceReply.ErrorMessage);
+                throw new DcpCallbackException(DcpErrorOrigin.Receiver,
                                                handleFileSpaceReply.ErrorCode,
                                                handleFileSpaceReply.ErrorMessage);
             }
@@ -252,8 +252,8 @@ namespace PELMEVEL.Cardio.DcpSendTestHandler
             var handlePatientInfoReply = CheckPatientInfo(dcpPatientTestInfo);
             if (!handlePatientInfoReply.IsSuccess)
             {
-                Logger.DoLog(Logger.EMessageLevel.eMsgLvl_LogError, handlePatientInfoReply.ErrorMessage);
-                throw new DcpCallbackException(DcpErrorOrigin.eDcpErrorOrigin_Callback,
+                Logger.DoLog(Logger.EMessageLevel.error, handlePatientInfoReply.ErrorMessage);
+                throw new DcpCallbackException(DcpErrorOrigin.Receiver,
                                                handlePatientInfoReply.ErrorCode,
                                                handlePatientInfoReply.ErrorMessage);
             }
@@ -266,9 +266,9 @@ namespace PELMEVEL.Cardio.DcpSendTestHandler
                     var sbErr = new StringBuilder();
                     sbErr.Append("Test already present");
                     sbErr.Append(string.Format("Unique Id = {0}", duplicateReply.TestDetl.EcgTestId));
-                    Logger.DoLog(Logger.EMessageLevel.eMsgLvl_LogError, sbErr.ToString());
-                    throw new DcpCallbackException(DcpErrorOrigin.eDcpErrorOrigin_Callback,
-                                                   DcpErrorCode.eDcpErrorIdTestExists,
+                    Logger.DoLog(Logger.EMessageLevel.error, sbErr.ToString());
+                    throw new DcpCallbackException(DcpErrorOrigin.Receiver,
+                                                   DcpErrorCode.ClientDuplicateTest,
                                                    sbErr.ToString());
                 }
             }
@@ -278,7 +278,7 @@ namespace PELMEVEL.Cardio.DcpSendTestHandler
             var ecgTest = CreateEcgTestRecord(dcpPatientTestInfo);
             AddTest(ecgTest);
 
-            Logger.DoLog(Logger.EMessageLevel.eMsgLvl_LogMsgAll, "HandleRequestToSendMultifileTest success: TestId=" + ecgTest.EcgTestId);
+            Logger.DoLog(Logger.EMessageLevel.info, "HandleRequestToSendMultifileTest success: TestId=" + ecgTest.EcgTestId);
             // Use test identity as "the" unique ID.
             return ecgTest.EcgTestId.ToString();
         }
@@ -296,18 +296,18 @@ namespace PELMEVEL.Cardio.DcpSendTestHandler
             var sb = new StringBuilder();
             sb.Append("HandleRequestToSendMultifileTestFile invoked: ");
             sb.Append("Test Id=" + uniqueId + ", FileType=" + dcpFormatType);
-            Logger.DoLog(Logger.EMessageLevel.eMsgLvl_LogMsgAll, sb.ToString());
+            Logger.DoLog(Logger.EMessageLevel.info, sb.ToString());
 
             var dbgSb = new StringBuilder();
             dbgSb.Append("Params: ");
             dbgSb.Append("NextFileSize=" + nextFileSize + ", " + "nextFileNumber=" + nextFileNumber);
-            Logger.DoLog(Logger.EMessageLevel.eMsgLvl_LogMsgLow, dbgSb.ToString());
+            Logger.DoLog(Logger.EMessageLevel.debug, dbgSb.ToString());
 
             var handleFileSpaceReply = CheckFileSpace(nextFileSize);
             if (!handleFileSpaceReply.IsSuccess)
             {
-                Logger.DoLog(Logger.EMessageLevel.eMsgLvl_LogError, handleFileSpaceReply.ErrorMessage);
-                throw new DcpCallbackException(DcpErrorOrigin.eDcpErrorOrigin_Callback,
+                Logger.DoLog(Logger.EMessageLevel.error, handleFileSpaceReply.ErrorMessage);
+                throw new DcpCallbackException(DcpErrorOrigin.Receiver,
                                                handleFileSpaceReply.ErrorCode,
                                                handleFileSpaceReply.ErrorMessage);
             }
@@ -315,8 +315,8 @@ namespace PELMEVEL.Cardio.DcpSendTestHandler
             var formatReply = CheckFormatType(dcpFormatType);
             if (!formatReply.IsSuccess)
             {
-                Logger.DoLog(Logger.EMessageLevel.eMsgLvl_LogError, formatReply.ErrorMessage);
-                throw new DcpCallbackException(DcpErrorOrigin.eDcpErrorOrigin_Callback,
+                Logger.DoLog(Logger.EMessageLevel.error, formatReply.ErrorMessage);
+                throw new DcpCallbackException(DcpErrorOrigin.Receiver,
                                                formatReply.ErrorCode,
                                                formatReply.ErrorMessage);
             }
@@ -329,9 +329,9 @@ namespace PELMEVEL.Cardio.DcpSendTestHandler
                 var badSb = new StringBuilder();
                 badSb.AppendLine("Test Not Present - unable to add file");
                 badSb.Append("UniqueId = " + uniqueId);
-                Logger.DoLog(Logger.EMessageLevel.eMsgLvl_LogError, badSb.ToString());
-                throw new DcpCallbackException(DcpErrorOrigin.eDcpErrorOrigin_Callback,
-                                               DcpErrorCode.eDcpErrorInvalidParameter,
+                Logger.DoLog(Logger.EMessageLevel.error, badSb.ToString());
+                throw new DcpCallbackException(DcpErrorOrigin.Receiver,
+                                               DcpErrorCode.ClientInvalidArgument,
                                                badSb.ToString());
             }
             var ecgTest = testDetlReply.TestDetl;
@@ -341,8 +341,8 @@ namespace PELMEVEL.Cardio.DcpSendTestHandler
             var sequenceReply = CheckFileInSequence(ecgTest, nextFileNumber);
             if (!sequenceReply.IsSuccess)
             {
-                Logger.DoLog(Logger.EMessageLevel.eMsgLvl_LogError, sequenceReply.ErrorMessage);
-                throw new DcpCallbackException(DcpErrorOrigin.eDcpErrorOrigin_Callback,
+                Logger.DoLog(Logger.EMessageLevel.error, sequenceReply.ErrorMessage);
+                throw new DcpCallbackException(DcpErrorOrigin.Receiver,
                                                sequenceReply.ErrorCode,
                                                sequenceReply.ErrorMessage);
             }
@@ -350,7 +350,7 @@ namespace PELMEVEL.Cardio.DcpSendTestHandler
             var success = new StringBuilder();
             success.Append("HandleRequestToSendMultifileTestFile success: ");
             success.Append("Test Id=" + testId);
-            Logger.DoLog(Logger.EMessageLevel.eMsgLvl_LogMsgAll, success.ToString());
+            Logger.DoLog(Logger.EMessageLevel.info, success.ToString());
             return uniqueId;
         }
 
@@ -370,13 +370,13 @@ namespace PELMEVEL.Cardio.DcpSendTestHandler
             var sb = new StringBuilder();
             sb.Append("HandleSendMultifileTestFile invoked: ");
             sb.Append("Test Id=" + uniqueId + ", FileNo=" + fileNumber + ", FileType=" + dcpFormatType);
-            Logger.DoLog(Logger.EMessageLevel.eMsgLvl_LogMsgAll, sb.ToString());
+            Logger.DoLog(Logger.EMessageLevel.info, sb.ToString());
 
             var handleFileSpaceReply = CheckFileSpace((uint)data.Length);
             if (!handleFileSpaceReply.IsSuccess)
             {
-                Logger.DoLog(Logger.EMessageLevel.eMsgLvl_LogError, handleFileSpaceReply.ErrorMessage);
-                throw new DcpCallbackException(DcpErrorOrigin.eDcpErrorOrigin_Callback,
+                Logger.DoLog(Logger.EMessageLevel.error, handleFileSpaceReply.ErrorMessage);
+                throw new DcpCallbackException(DcpErrorOrigin.Receiver,
                                                handleFileSpaceReply.ErrorCode,
                                                handleFileSpaceReply.ErrorMessage);
             }
@@ -384,8 +384,8 @@ namespace PELMEVEL.Cardio.DcpSendTestHandler
             var formatReply = CheckFormatType(dcpFormatType);
             if (!formatReply.IsSuccess)
             {
-                Logger.DoLog(Logger.EMessageLevel.eMsgLvl_LogError, formatReply.ErrorMessage);
-                throw new DcpCallbackException(DcpErrorOrigin.eDcpErrorOrigin_Callback,
+                Logger.DoLog(Logger.EMessageLevel.error, formatReply.ErrorMessage);
+                throw new DcpCallbackException(DcpErrorOrigin.Receiver,
                                                formatReply.ErrorCode,
                                                formatReply.ErrorMessage);
             }
@@ -398,9 +398,9 @@ namespace PELMEVEL.Cardio.DcpSendTestHandler
                 var badSb = new StringBuilder();
                 badSb.AppendLine("Test Not Present - unable to add file");
                 badSb.Append("UniqueId = " + uniqueId);
-                Logger.DoLog(Logger.EMessageLevel.eMsgLvl_LogError, badSb.ToString());
-                throw new DcpCallbackException(DcpErrorOrigin.eDcpErrorOrigin_Callback,
-                                               DcpErrorCode.eDcpErrorInvalidParameter,
+                Logger.DoLog(Logger.EMessageLevel.error, badSb.ToString());
+                throw new DcpCallbackException(DcpErrorOrigin.Receiver,
+                                               DcpErrorCode.ClientInvalidArgument,
                                                badSb.ToString());
             }
             var ecgTest = testDetlReply.TestDetl;
@@ -410,8 +410,8 @@ namespace PELMEVEL.Cardio.DcpSendTestHandler
             var sequenceReply = CheckFileInSequence(ecgTest, fileNumber);
             if (!sequenceReply.IsSuccess)
             {
-                Logger.DoLog(Logger.EMessageLevel.eMsgLvl_LogError, sequenceReply.ErrorMessage);
-                throw new DcpCallbackException(DcpErrorOrigin.eDcpErrorOrigin_Callback,
+                Logger.DoLog(Logger.EMessageLevel.error, sequenceReply.ErrorMessage);
+                throw new DcpCallbackException(DcpErrorOrigin.Receiver,
                                                sequenceReply.ErrorCode,
                                                sequenceReply.ErrorMessage);
             }
@@ -431,12 +431,12 @@ namespace PELMEVEL.Cardio.DcpSendTestHandler
             success.Append("Test Id=" + testId);
             if (isLastFile)
                 success.Append(" - Last File.");
-            Logger.DoLog(Logger.EMessageLevel.eMsgLvl_LogMsgAll, success.ToString());
+            Logger.DoLog(Logger.EMessageLevel.info, success.ToString());
 
             return new SendMultifileTestFileReply
             {
                 ID = testId.ToString(),
-                TestTrackerIdType = TestTrackerIdType.eTestTrackerIdTestTracker,
+                TestTrackerIdType = TestTrackerIdType.UniqueTestId,
                 TestIsComplete = isLastFile
             };
         }
@@ -447,7 +447,7 @@ namespace PELMEVEL.Cardio.DcpSendTestHandler
             var sb = new StringBuilder();
             sb.AppendLine("HandleCancelMultifileTest invoked");
             sb.Append("Test Id=" + uniqueId);
-            Logger.DoLog(Logger.EMessageLevel.eMsgLvl_LogMsgAll, sb.ToString());
+            Logger.DoLog(Logger.EMessageLevel.info, sb.ToString());
 
             // Throws FormatException for an ID that is not a GUID, just as the file handlers do.
             Guid testId = new Guid(uniqueId);
@@ -457,9 +457,9 @@ namespace PELMEVEL.Cardio.DcpSendTestHandler
                 var badSb = new StringBuilder();
                 badSb.AppendLine("Test Not Present - No test to clear");
                 badSb.Append("UniqueId = " + uniqueId);
-                Logger.DoLog(Logger.EMessageLevel.eMsgLvl_LogWarning, badSb.ToString());
-                throw new DcpCallbackException(DcpErrorOrigin.eDcpErrorOrigin_Callback,
-                                               DcpErrorCode.eDcpErrorInvalidParameter,
+                Logger.DoLog(Logger.EMessageLevel.warn, badSb.ToString());
+                throw new DcpCallbackException(DcpErrorOrigin.Receiver,
+                                               DcpErrorCode.ClientInvalidArgument,
                                                badSb.ToString());
             }
             
@@ -468,7 +468,7 @@ namespace PELMEVEL.Cardio.DcpSendTestHandler
             // an unfinished test.
             DeleteTest(ecgTest);
 
-            Logger.DoLog(Logger.EMessageLevel.eMsgLvl_LogMsgAll, "HandleCancelMultifileTest success: TestId=" + uniqueId);
+            Logger.DoLog(Logger.EMessageLevel.info, "HandleCancelMultifileTest success: TestId=" + uniqueId);
             // Use test identity as "the" unique ID.
             return uniqueId;
         }
@@ -530,7 +530,7 @@ namespace PELMEVEL.Cardio.DcpSendTestHandler
             if (nextTestSize > freeSpaceInBytes)
             {
                 handleReply.IsSuccess = false;
-                handleReply.ErrorCode = DcpErrorCode.eDcpErrorInsufficientSpace;
+                handleReply.ErrorCode = DcpErrorCode.ServerInsufficientSpace;
                 var sbErr = new StringBuilder();
                 sbErr.AppendLine("InsufficientSpace");
                 sbErr.AppendLine("AvailableSpace = " + freeSpaceInBytes);
@@ -555,7 +555,7 @@ namespace PELMEVEL.Cardio.DcpSendTestHandler
             if (mimeFormat == null)
             {
                 handleReply.IsSuccess = false;
-                handleReply.ErrorCode = DcpErrorCode.eDcpErrorUnsupportedMime;
+                handleReply.ErrorCode = DcpErrorCode.ServerUnsupportedFormat;
                 var sbErr = new StringBuilder();
                 sbErr.AppendLine("InvalidFormatType");
                 sbErr.AppendLine("Requested = '" + dcpFormatType.Name + "'");
@@ -578,7 +578,7 @@ namespace PELMEVEL.Cardio.DcpSendTestHandler
             if (dcpPatientInfo.PatientId.ID.Length > _maxPatientIdLength)
             {
                 handleReply.IsSuccess = false;
-                handleReply.ErrorCode = DcpErrorCode.eDcpErrorInvalidParameter;
+                handleReply.ErrorCode = DcpErrorCode.ClientInvalidArgument;
                 var sbErr = new StringBuilder();
                 sbErr.AppendLine("InvalidPatientId '" + dcpPatientInfo.PatientId.ID + "'");
                 sbErr.AppendLine("MaxLength");
@@ -616,8 +616,8 @@ namespace PELMEVEL.Cardio.DcpSendTestHandler
         }
 
         /// <summary>
-        /// For example, with CurrSequence 2, file number 2 passes, 1 gives SeqDupe and 3 gives
-        /// SeqError.
+        /// For example, with CurrSequence 2, file number 2 passes, 1 gives ClientMultifileDuplicate and 3
+        /// gives ClientMultifileOutOfSequence.
         /// </summary>
         private static HandleReply CheckFileInSequence(SentEcgTest testDetl, uint fileNumber)
         {
@@ -636,8 +636,8 @@ namespace PELMEVEL.Cardio.DcpSendTestHandler
 
                 handleReply.IsSuccess = false;
                 handleReply.ErrorCode = (fileNumber < testDetl.CurrSequence)
-                                         ? DcpErrorCode.eDcpErrorSeqDupe
-                                         : DcpErrorCode.eDcpErrorSeqError;
+                                         ? DcpErrorCode.ClientMultifileDuplicate
+                                         : DcpErrorCode.ClientMultifileOutOfSequence;
                 handleReply.ErrorMessage = sb.ToString();
             }
 

@@ -24,9 +24,7 @@ namespace PELMEVEL.Cardio.DCPServerBL
         internal const string DefaultModelUrl           = ""; // probably unused
         internal const string DefaultPresentationUrl    = ""; // probably unused       
         private const int     _defaultTimeoutSecs       = 5;
-        internal const DcpServices DefaultServices      = DcpServices.DCPService        | 
-                                                          DcpServices.DistributedPrintOp|
-                                                          DcpServices.Fax;
+        internal const DcpServices DefaultServices      = DcpServices.SendTest;
         /// <summary>
         /// Every device starts with the all-zero GUID text until DeviceId is set.
         /// </summary>

@@ -46,6 +46,12 @@ namespace PELMEVEL.Cardio.DcpWrapper
         Jpeg,
 
         [Description("application/pdf")]
-        Pdf
+        Pdf,
+
+        [Description("text/xml")]
+        Xml,
+
+        [Description("application/dicom")]
+        Dicom
     }
 }

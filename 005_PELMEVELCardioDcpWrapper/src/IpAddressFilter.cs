@@ -28,7 +28,7 @@ namespace PELMEVEL.Cardio.DcpWrapper
                     throw new ArgumentException("The specified MAC address does not match the address of an active network interface.", "address");
                 }
 
-                return new IpAddressFilter(DcpNetworkInterfaceFilter.Id, ipAddress, false, IpProtocol.Any);
+                return new IpAddressFilter(DcpNetworkInterfaceFilter.MacAddress, ipAddress, false, IpProtocol.Any);
             }
 
             throw new ArgumentException("Invalid Adapter Address: not an IP address or MAC address.", ipAddress);

@@ -8,7 +8,7 @@ namespace PELMEVEL.Cardio.DCPServer.Common
         /// <summary>
         /// Returns null when no drive root matches the directory's root.
         /// </summary>
-        public static DriveInfo GetDiskDetails(DirectoryInfo directoryInfo)
+        public static DriveInfo GetDiskDetails(this DirectoryInfo directoryInfo)
         {
             string rootDir = directoryInfo.Root.Name;
             return
