@@ -584,7 +584,7 @@ static int read_request(State *s, Request *r)
     size_t used = 0;
     char *end = NULL, *line, *next;
     struct timeval tv = { .tv_sec = s->receiveTimeout };
-    const char *length, *expect;
+    const char *length, *expect, *version;
     setsockopt(s->conn, SOL_SOCKET, SO_RCVTIMEO, &tv, sizeof tv);
     while (end == NULL) {
         ssize_t n;
@@ -595,11 +595,16 @@ static int read_request(State *s, Request *r)
         end = strstr(r->head, "\r\n\r\n");
     }
     *end = '\0';
+    line = strstr(r->head, "\r\n");
+    if (line != NULL)
+        *line = '\0';
     r->method = strtok_r(r->head, " ", &next);
-    r->path = strtok_r(NULL, " \r\n", &next);
-    line = strstr(next, "\r\n");
-    if (r->method == NULL || r->path == NULL)
+    r->path = strtok_r(NULL, " ", &next);
+    version = strtok_r(NULL, " ", &next);
+    if (r->method == NULL || r->path == NULL || version == NULL || strncmp(version, "HTTP/", 5) != 0)
         return 0;
+    if (line != NULL)
+        *line = '\r';
     while (line != NULL && r->fieldCount < MAX_FIELDS) {
         char *colon, *value;
         line += 2;
