@@ -517,7 +517,8 @@ int dcpAccept(void *context)
         return OK; /* no connection within the timeout */
     for (i = 0; i < s->listenCount; i++)
         if (fds[i].revents & POLLIN) {
-            s->conn = accept(s->listenFds[i], NULL, NULL);
+            while ((s->conn = accept(s->listenFds[i], NULL, NULL)) < 0 && errno == EINTR)
+                ;
             break;
         }
     return OK;
@@ -558,10 +559,21 @@ static int field_bool(Request *r, const char *name)
     return v != NULL && (strcasecmp(v, "1") == 0 || strcasecmp(v, "true") == 0 || strcasecmp(v, "yes") == 0);
 }
 
+/* Mono's runtime signals its threads (for the GC, say), so calls are retried on EINTR. */
+static ssize_t recv_some(int fd, char *buffer, size_t size)
+{
+    ssize_t n;
+    while ((n = recv(fd, buffer, size, 0)) < 0 && errno == EINTR)
+        ;
+    return n;
+}
+
 static void send_all(int fd, const char *data, size_t size)
 {
     while (size > 0) {
         ssize_t n = send(fd, data, size, MSG_NOSIGNAL);
+        if (n < 0 && errno == EINTR)
+            continue;
         if (n <= 0)
             return;
         data += n;
@@ -588,7 +600,7 @@ static int read_request(State *s, Request *r)
     setsockopt(s->conn, SOL_SOCKET, SO_RCVTIMEO, &tv, sizeof tv);
     while (end == NULL) {
         ssize_t n;
-        if (used == MAX_HEADER - 1 || (n = recv(s->conn, r->head + used, MAX_HEADER - 1 - used, 0)) <= 0)
+        if (used == MAX_HEADER - 1 || (n = recv_some(s->conn, r->head + used, MAX_HEADER - 1 - used)) <= 0)
             return 0;
         used += (size_t)n;
         r->head[used] = '\0';
@@ -633,7 +645,7 @@ static int read_request(State *s, Request *r)
         used = (size_t)r->bodySize;
     memcpy(r->body, end + 4, used);
     while ((long)used < r->bodySize) {
-        ssize_t n = recv(s->conn, r->body + used, (size_t)r->bodySize - used, 0);
+        ssize_t n = recv_some(s->conn, r->body + used, (size_t)r->bodySize - used);
         if (n <= 0)
             return 0;
         used += (size_t)n;
