@@ -212,8 +212,10 @@ static int add_interface_addrs(State *s, int filterType, const char *name, int i
                 continue;
             for (i = 0; i < 6; i++)
                 sprintf(mac + 2 * i, "%02x", ll->sll_addr[i]);
-            if (strcmp(mac, wanted) == 0)
+            if (strcmp(mac, wanted) == 0) {
                 snprintf(ifname, sizeof ifname, "%s", ifa->ifa_name);
+                break;
+            }
         }
     }
     for (ifa = list; ifa != NULL; ifa = ifa->ifa_next)

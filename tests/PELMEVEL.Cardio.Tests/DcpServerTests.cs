@@ -173,6 +173,24 @@ namespace PELMEVEL.Cardio.Tests
         }
 
         [Fact]
+        public void InitializeWithoutAnAddressListensOnAllAdapters()
+        {
+            _server.Stop();
+            _server.Config.IpAddress = "";
+            try
+            {
+                _server.Start();
+                Assert.Equal("Test DCP", RunningServer.Field(_server.Send("GET / HTTP/1.1"), "FriendlyName"));
+            }
+            finally
+            {
+                _server.Stop();
+                _server.Config.IpAddress = "127.0.0.1";
+                _server.Start();
+            }
+        }
+
+        [Fact]
         public void StopDcpFreesThePortAndASecondInitializeServesAgain()
         {
             int port = _server.Config.PortNumber;
