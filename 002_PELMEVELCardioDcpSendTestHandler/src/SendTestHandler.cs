@@ -597,10 +597,11 @@ namespace PELMEVEL.Cardio.DcpSendTestHandler
         /// </summary>
         private static TestDetlReply CheckForDuplicate(PatientTestInfo dcpPatientInfo)
         {
-            // A missing acquisition time is compared as DateTime.MinValue, matching how
-            // CreateEcgTestRecord stores it, so two tests without a time are treated as the same.
+            // A missing acquisition time is compared as DateTime.MinValue and a missing test type
+            // as null, matching how CreateEcgTestRecord stores them, so two tests without them are
+            // treated as the same.
             var testDetl = _ecgTests.FirstOrDefault(e =>
-                                                (e.TestType == dcpPatientInfo.TestType.ToString())
+                                                (e.TestType == (dcpPatientInfo.TestType.HasValue ? dcpPatientInfo.TestType.ToString() : null))
                                                 && (e.PatientId == dcpPatientInfo.PatientId.ID)
                                                 && (e.AcquiredDateTime == (dcpPatientInfo.DateTime ?? (DateTime.MinValue))));
             return new TestDetlReply {IsFound = (testDetl != null), TestDetl = testDetl};

@@ -130,6 +130,12 @@ namespace PELMEVEL.Cardio.Tests
                 () => Handler.HandleRequestToSendTest(1, 1, 3, new DataFormatType(DcpMimeFormat.Xml), patient));
             Assert.NotEqual(id, Handler.HandleSendTest(1, new DataFormatType(DcpMimeFormat.Xml), patient, "test", TestPriority.Normal, true, Data).TrackingCode);
             Handler.HandleCancelMultifileTest(1, id);
+
+            var untyped = NewPatient();
+            untyped.TestType = null;
+            string untypedId = StartMultifileTest(untyped);
+            AssertRefused(DcpErrorCode.ClientDuplicateTest, () => StartMultifileTest(untyped));
+            Handler.HandleCancelMultifileTest(1, untypedId);
         }
 
         [Fact]
