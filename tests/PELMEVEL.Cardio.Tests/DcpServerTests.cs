@@ -205,3 +205,27 @@ namespace PELMEVEL.Cardio.Tests
         }
     }
 }
+
+namespace PELMEVEL.Cardio.Tests
+{
+    public class DcpWrapperErrorTests
+    {
+        [Fact]
+        public void CreateDeviceOnABusyPortFailsAndGetErrorMessageGivesTheResourceText()
+        {
+            var busy = new TcpListener(IPAddress.Loopback, 0);
+            busy.Start();
+            try
+            {
+                Assert.True(DcpWrapper.DcpWrapper.Initialize("127.0.0.1").IsSuccess);
+                Assert.False(DcpWrapper.DcpWrapper.CreateDevice(((IPEndPoint)busy.LocalEndpoint).Port).IsSuccess);
+                Assert.Equal("DC Function call failed.", DcpWrapper.DcpWrapper.GetErrorMessage());
+            }
+            finally
+            {
+                busy.Stop();
+                DcpWorker.StopDcp();
+            }
+        }
+    }
+}
