@@ -6,17 +6,16 @@ namespace PELMEVEL.Cardio.DCPServer.Common
     public static class AssemblyExtensions
     {
         /// <summary>
-        /// The assembly argument is never read; the version always comes from the assembly holding
-        /// this class.
+        /// The file version of the given assembly.
         /// </summary>
         public static string GetFileVersion(this Assembly assembly)
         {
-            return GetExecutingAssemblyAttribute<AssemblyFileVersionAttribute>(a => a.Version);
+            return GetAssemblyAttribute<AssemblyFileVersionAttribute>(assembly, a => a.Version);
         }
 
-        private static string GetExecutingAssemblyAttribute<T>(Func<T, string> value) where T : Attribute
+        private static string GetAssemblyAttribute<T>(Assembly assembly, Func<T, string> value) where T : Attribute
         {
-            var attribute = (T)Attribute.GetCustomAttribute(Assembly.GetExecutingAssembly(), typeof(T));
+            var attribute = (T)Attribute.GetCustomAttribute(assembly, typeof(T));
             return value.Invoke(attribute);
         }
     }
