@@ -174,10 +174,10 @@ namespace PELMEVEL.Cardio.DcpWrapper
         protected DcpStatusException(SerializationInfo info, StreamingContext context)
             : base(info, context)
         {
-            // DpwsError is read back as Int16 even when it was null, so an exception with no DPWS
-            // error may fail to deserialize.
+            // DpwsError is read back as a nullable value, since it is null for every status other
+            // than a failed DPWS call.
             Status = (DcpStatus)info.GetInt16("Status");
-            DpwsError = (DpwsError)info.GetInt16("DpwsError");
+            DpwsError = (DpwsError?)info.GetValue("DpwsError", typeof(DpwsError?));
         }
 
         public DcpStatusException(IDcpContext context, DcpStatus status, string functionName, Exception innerException = null)

@@ -207,8 +207,9 @@ namespace PELMEVEL.Cardio.DcpWrapper
         }
 
 		/// <summary>
-		/// A null obj yields default(T). Value types of another runtime type go through
-		/// Convert.ChangeType, and reference types are cast directly.
+		/// A null obj yields default(T). Enums are made from their underlying value, other value
+		/// types of another runtime type go through Convert.ChangeType, and reference types are cast
+		/// directly.
 		/// </summary>
 		public static T ToType<T>(this object obj) {
 			T converted = default(T);
@@ -218,6 +219,8 @@ namespace PELMEVEL.Cardio.DcpWrapper
 					if (typeof(T).IsValueType) {
 						if (typeof(T) == objType) {
 							converted = (T)obj;
+						} else if (typeof(T).IsEnum) {
+							converted = (T)Enum.ToObject(typeof(T), obj);
 						} else {
 							converted = (T)Convert.ChangeType(obj, typeof(T));
 						}

@@ -44,9 +44,9 @@ namespace PELMEVEL.Cardio.DcpWrapper
 		public static bool IsActiveNetworkInterface(this string macAddress) {
 			bool result = false;
 			if (IsMacAddress(macAddress)) {
-				// Separators are stripped because PhysicalAddress.ToString gives bare uppercase
-				// hex. The comparison is case-sensitive, so lowercase input does not match.
-				macAddress = MacAddressSeparatorsRegex.Replace(macAddress, string.Empty);
+				// Separators are stripped and the input upper-cased because PhysicalAddress.ToString
+				// gives bare uppercase hex.
+				macAddress = MacAddressSeparatorsRegex.Replace(macAddress, string.Empty).ToUpperInvariant();
 				var macAddresses = System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces().Select(nwIf => nwIf.GetPhysicalAddress().ToString());
                 result = macAddresses.Contains(macAddress);
 			}

@@ -46,7 +46,7 @@ namespace PELMEVEL.Cardio.DcpWrapper
                 GivenName3 = numberOfGivenNames >= 3 ? patientInfo.Name.GivenNames[2] : null,
                 FamilyName = patientInfo.Name.FamilyName,
                 DoClosestMatch = (XsdBoolean)patientInfo.DoClosestMatch,
-                DateOfBirth = patientInfo.DateOfBirth.ToString(DateTimeFormat),
+                DateOfBirth = patientInfo.DateOfBirth.ToString(DateTimeFormat, CultureInfo.InvariantCulture),
                 VisitNumber = patientInfo.VisitNumber,
                 AccountNumber = patientInfo.AccountNumber,
                 MaxEntriesToReturn = patientInfo.MaxEntriesToReturn,

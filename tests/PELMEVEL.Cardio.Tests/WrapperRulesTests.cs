@@ -1,5 +1,9 @@
 using System;
+using System.Globalization;
+using System.Linq;
 using System.Runtime.InteropServices;
+using System.Threading;
+using PELMEVEL.Cardio.DCPServer.Common;
 using PELMEVEL.Cardio.DCPServerBL;
 using PELMEVEL.Cardio.DcpWrapper;
 using Xunit;
@@ -9,8 +13,8 @@ using Xunit;
 namespace PELMEVEL.Cardio.Tests
 {
     /// <summary>
-    /// Rules that need no native library: the format lookup, the INI value parsing and the
-    /// conversions to and from the native structs.
+    /// Rules that need no native library: the format lookup, the INI value parsing, the
+    /// conversions to and from the native structs, the adapter's MAC address and the file version.
     /// </summary>
     public class WrapperRulesTests
     {
@@ -95,6 +99,55 @@ namespace PELMEVEL.Cardio.Tests
             PatientTestInfo undated = new DcpPatientTestInfo { PatientId = "P2", TestDateTime = -1 };
             Assert.Null(undated.DateTime);
             Assert.Null(undated.TestType);
+        }
+
+        [Fact]
+        public void GetFileVersionReadsTheGivenAssembly()
+        {
+            Assert.Equal("2.3.4.5", typeof(WrapperRulesTests).Assembly.GetFileVersion());
+        }
+
+        [Fact]
+        public void ToNullableStructReadsAnEnumFromItsUnderlyingValue()
+        {
+            IntPtr ptr = ((int)DcpStatus.InvalidArgument).ToHGlobal();
+            try
+            {
+                Assert.Equal(DcpStatus.InvalidArgument, ptr.ToNullableStruct<DcpStatus>());
+            }
+            finally
+            {
+                Marshal.FreeHGlobal(ptr);
+            }
+        }
+
+        [Fact]
+        public void PatientInfoWritesTheDateOfBirthInIsoFormatWhateverTheCulture()
+        {
+            var patient = new PatientInfo { DateOfBirth = new DateTime(1980, 5, 6, 7, 8, 9), DataFormat = new DataFormatType("text/xml", new DcpVersion(1)) };
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("th-TH");
+            try
+            {
+                var native = (DcpPatientInfo)patient;
+                Assert.Equal("1980-05-06T07:08:09", native.DateOfBirth);
+                Assert.Equal(patient.DateOfBirth, ((PatientInfo)native).DateOfBirth);
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
+        }
+
+        [Fact]
+        public void AMacAddressFilterIsCreatedForAnAdapterGivenInLowercase()
+        {
+            string mac = System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces()
+                .Select(nwIf => nwIf.GetPhysicalAddress().ToString()).First(address => address.Any(char.IsLetter));
+
+            using (IpAddressFilter.Create(mac.ToLowerInvariant()))
+            {
+            }
         }
     }
 }
