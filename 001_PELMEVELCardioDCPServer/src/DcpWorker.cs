@@ -25,7 +25,7 @@ namespace PELMEVEL.Cardio.DCPServer {
 		/// Each step depends on the one before it, so the order must stay: initialize on the
 		/// adapter, check the port, create the device, set metadata, add the send-test service,
 		/// attach callbacks, set timeouts, start. A failed step is reported once and its reply is
-		/// returned. Any exception is swallowed and the last reply is returned.
+		/// returned. An exception is returned in a failed reply.
 		/// </summary>
 		public static StdReply Initialize(DcpServerConfigDetl configDetl) {
 			StdReply reply = new StdReply();
@@ -74,7 +74,9 @@ namespace PELMEVEL.Cardio.DCPServer {
 				ReportAndSaveTransportAddresses();
 				reply.IsSuccess = true;
 			}
-			catch (Exception) {
+			catch (Exception ex) {
+				reply = new StdReply();
+				reply.ReportException(ex);
 			}
 			return reply;
 		}
@@ -150,9 +152,7 @@ namespace PELMEVEL.Cardio.DCPServer {
 						if (!reply.IsSuccess) ReportError(reply);
 
 						if (_cancelToken.IsCancellationRequested) break;
-						DcpWrapper.DcpWrapper.ServeMessage();
-						// This checks the accept reply, because the result of ServeMessage is not
-						// captured.
+						reply = DcpWrapper.DcpWrapper.ServeMessage();
 						if (!reply.IsSuccess) ReportError(reply);
 
 						Thread.Sleep(100); // To prevent busy waiting
@@ -280,8 +280,7 @@ namespace PELMEVEL.Cardio.DCPServer {
 		/// With no subscribers the message is dropped.
 		/// </summary>
 		public void ReportMessage(EMessageLevel level, string msg) {
-			if (d is null) return;
-			d(level, msg);
+			d?.Invoke(level, msg);
 		}
 	}
 

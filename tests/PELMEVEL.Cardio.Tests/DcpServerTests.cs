@@ -2,11 +2,13 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.Serialization.Formatters.Binary;
 using System.Text;
 using System.Threading;
 using PELMEVEL.Cardio.DCPServer;
 using PELMEVEL.Cardio.DCPServer.Common;
 using PELMEVEL.Cardio.DCPServerBL;
+using PELMEVEL.Cardio.DcpWrapper;
 using Xunit;
 
 namespace PELMEVEL.Cardio.Tests
@@ -224,6 +226,52 @@ namespace PELMEVEL.Cardio.Tests
             finally
             {
                 busy.Stop();
+                DcpWorker.StopDcp();
+            }
+        }
+
+        [Fact]
+        public void AStatusExceptionWithoutADpwsErrorCrossesSerialization()
+        {
+            try
+            {
+                Assert.True(DcpWrapper.DcpWrapper.Initialize("127.0.0.1").IsSuccess);
+                var formatter = new BinaryFormatter();
+                var stream = new MemoryStream();
+                formatter.Serialize(stream, new DcpStatusException(null, DcpStatus.InvalidArgument, "dcpCreateDevice"));
+                stream.Position = 0;
+
+                var copy = (DcpStatusException)formatter.Deserialize(stream);
+                Assert.Equal(DcpStatus.InvalidArgument, copy.Status);
+                Assert.Null(copy.DpwsError);
+            }
+            finally
+            {
+                DcpWorker.StopDcp();
+            }
+        }
+
+        [Fact]
+        public void InitializeFailsWhenAStepAfterTheServiceIsAddedThrows()
+        {
+            TestEnvironment.EnsureConfigured();
+            DcpServerConfigDetl config = ConfigOps.GetDcpServerConfig().DcpServerConfigDetl;
+            config.PortNumber = RunningServer.FreePort();
+            ReportMessageDelegate failingLog = (level, msg) =>
+            {
+                if (msg.StartsWith("DCP initialization done"))
+                    throw new IOException("the log cannot be written");
+            };
+            DcpWorker.Instance.OnReportMessage += failingLog;
+            try
+            {
+                StdReply reply = DcpWorker.Initialize(config);
+                Assert.False(reply.IsSuccess);
+                Assert.Contains("the log cannot be written", reply.ErrorMessage);
+            }
+            finally
+            {
+                DcpWorker.Instance.OnReportMessage -= failingLog;
                 DcpWorker.StopDcp();
             }
         }
