@@ -1,4 +1,5 @@
 using PELMEVEL.Cardio.DCPServer.Common;
+using PELMEVEL.Cardio.General;
 using System;
 using System.IO;
 
@@ -34,9 +35,8 @@ namespace PELMEVEL.Cardio.DCPServerBL
                 //
                 if (driveInfo == null)
                 {
-                    // The error reply is built and then dropped, so a missing drive only shows up
-                    // as a return value of 0.
-                    new StdReply {ErrorMessage = "Unable to find disk " + targetDir.Root + " in I/O system"};
+                    // A missing drive is logged and returns 0.
+                    Logger.DoLog(Logger.EMessageLevel.error, "Unable to find disk " + targetDir.Root + " in I/O system");
                 }
                 else
                 {

@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics.CodeAnalysis;
+using System.Runtime.InteropServices;
 using System.Threading;
 
 namespace PELMEVEL.Cardio.DcpWrapper
@@ -85,10 +86,15 @@ namespace PELMEVEL.Cardio.DcpWrapper
         [ExcludeFromCodeCoverage]
         protected virtual void Dispose(bool isDisposing)
         {
-            // Frees the interface block, each address string and the array itself, then zeroes
-            // Addresses.
+            // Frees the interface name or MAC string, the interface block, each address string and
+            // the array itself, then zeroes Addresses.
             if (!_isDisposed)
             {
+                DcpNetworkInterfaceFilter? filterType = _dcpIpAddressFilter.GetNetworkIfFilterType();
+                if (filterType == DcpNetworkInterfaceFilter.Name || filterType == DcpNetworkInterfaceFilter.MacAddress)
+                {
+                    Marshal.FreeHGlobal(Marshal.ReadIntPtr(_dcpIpAddressFilter.NetworkInterface + IntPtr.Size));
+                }
                 Interop.FreeHGlobal(ref _dcpIpAddressFilter.NetworkInterface);
                 _dcpIpAddressFilter.Addresses.FreeArray(_numberOfAddresses, true);
                 _dcpIpAddressFilter.Addresses = IntPtr.Zero;

@@ -91,7 +91,7 @@ namespace PELMEVEL.Cardio.DcpWrapper
                     switch (IntPtr.Size) {
                         case 4:
                             // The ANSI string is a separate allocation that is reachable only
-                            // through Address; freeing the returned block does not free it.
+                            // through Address; IpAddressFilter.Dispose frees it with the block.
                             result = (new DcpNetworkInterface32 {
                                 FilterType = filterType,
                                 Address = interfaceAddress.ToHGlobal()

@@ -145,15 +145,14 @@ namespace PELMEVEL.Cardio.DcpWrapper
 
         private static uint[] MarshalCopyUintArray(DcpGetOrdersQuery dcpQuery)
         {
-            // Copies the native ints out before converting, so a negative value makes
-            // Convert.ToUInt32 throw an OverflowException.
+            // Copies the native ints out, then reads each one's bits back as the unsigned number.
             int[] pReferenceNumberArray = new int[dcpQuery.ReferenceNumbersCount];
             Marshal.Copy(dcpQuery.ReferenceNumbers, pReferenceNumberArray, 0, dcpQuery.ReferenceNumbersCount);
 
             var ulongReferenceNumberArray = new uint[dcpQuery.ReferenceNumbersCount];
             for (int i = 0; i < pReferenceNumberArray.Length; ++i)
             {
-                ulongReferenceNumberArray[i] = Convert.ToUInt32(pReferenceNumberArray[i]);
+                ulongReferenceNumberArray[i] = unchecked((uint)pReferenceNumberArray[i]);
             }
 
             return ulongReferenceNumberArray;
