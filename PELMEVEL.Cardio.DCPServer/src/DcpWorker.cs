@@ -98,7 +98,7 @@ namespace PELMEVEL.Cardio.DCPServer {
 		}
 
 		private CancellationToken _cancelToken;
-		private ReportMessageDelegate d;
+		private ReportMessageDelegate _reportMessage;
 		/// <summary>
 		/// Lock-free add and remove: retry until CompareExchange swaps in the combined delegate
 		/// without another thread changing it in between.
@@ -107,16 +107,16 @@ namespace PELMEVEL.Cardio.DCPServer {
 			add {
 				ReportMessageDelegate initialEvent, newEvent;
 				do {
-					initialEvent = d;
+					initialEvent = _reportMessage;
 					newEvent = (ReportMessageDelegate)Delegate.Combine(initialEvent, value);
-				} while (Interlocked.CompareExchange(ref d, newEvent, initialEvent) != initialEvent);
+				} while (Interlocked.CompareExchange(ref _reportMessage, newEvent, initialEvent) != initialEvent);
 			}
 			remove {
 				ReportMessageDelegate initialEvent, newEvent;
 				do {
-					initialEvent = d;
+					initialEvent = _reportMessage;
 					newEvent = (ReportMessageDelegate)Delegate.Remove(initialEvent, value);
-				} while (Interlocked.CompareExchange(ref d, newEvent, initialEvent) != initialEvent);
+				} while (Interlocked.CompareExchange(ref _reportMessage, newEvent, initialEvent) != initialEvent);
 			}
 		}
 
@@ -280,7 +280,7 @@ namespace PELMEVEL.Cardio.DCPServer {
 		/// With no subscribers the message is dropped.
 		/// </summary>
 		public void ReportMessage(EMessageLevel level, string msg) {
-			d?.Invoke(level, msg);
+			_reportMessage?.Invoke(level, msg);
 		}
 	}
 

@@ -23,7 +23,7 @@ namespace PELMEVEL.Cardio.DCPServerBL
         {
             // Port and the two copy flags are stored as raw strings, so they are parsed here: a
             // missing or non-numeric port becomes 0, and an unrecognised flag becomes false.
-            GetDcpServerConfigReply Reply = new GetDcpServerConfigReply
+            GetDcpServerConfigReply reply = new GetDcpServerConfigReply
             {
                 CaSysConfigDetl = new CaSysConfigDetl
                 {
@@ -46,9 +46,9 @@ namespace PELMEVEL.Cardio.DCPServerBL
 
             // This is always set: missing ini values arrive as empty strings or defaults rather
             // than as a failure.
-            Reply.IsSuccess = true;
+            reply.IsSuccess = true;
 
-            return Reply;
+            return reply;
         }
 
         /// <summary>
@@ -168,13 +168,13 @@ namespace PELMEVEL.Cardio.DCPServerBL
             bool isBool = Boolean.TryParse(inValue, out outValue);
             if (!isBool)
             {
-                string[] _trueSynonyms = new[] { "Yes", "1" };
-                string[] _falseSynonyms = new[] { "No", "0" };
-                if (_trueSynonyms.Contains(inValue))
+                string[] trueSynonyms = new[] { "Yes", "1" };
+                string[] falseSynonyms = new[] { "No", "0" };
+                if (trueSynonyms.Contains(inValue))
                 {
                     outValue = true;
                 }
-                else if (_falseSynonyms.Contains(inValue))
+                else if (falseSynonyms.Contains(inValue))
                 {
                     outValue = false;
                 }

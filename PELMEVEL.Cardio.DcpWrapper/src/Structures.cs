@@ -146,16 +146,16 @@ namespace PELMEVEL.Cardio.DcpWrapper
         private static uint[] MarshalCopyUintArray(DcpGetOrdersQuery dcpQuery)
         {
             // Copies the native ints out, then reads each one's bits back as the unsigned number.
-            int[] pReferenceNumberArray = new int[dcpQuery.ReferenceNumbersCount];
-            Marshal.Copy(dcpQuery.ReferenceNumbers, pReferenceNumberArray, 0, dcpQuery.ReferenceNumbersCount);
+            int[] intReferenceNumberArray = new int[dcpQuery.ReferenceNumbersCount];
+            Marshal.Copy(dcpQuery.ReferenceNumbers, intReferenceNumberArray, 0, dcpQuery.ReferenceNumbersCount);
 
-            var ulongReferenceNumberArray = new uint[dcpQuery.ReferenceNumbersCount];
-            for (int i = 0; i < pReferenceNumberArray.Length; ++i)
+            var uintReferenceNumberArray = new uint[dcpQuery.ReferenceNumbersCount];
+            for (int i = 0; i < intReferenceNumberArray.Length; ++i)
             {
-                ulongReferenceNumberArray[i] = unchecked((uint)pReferenceNumberArray[i]);
+                uintReferenceNumberArray[i] = unchecked((uint)intReferenceNumberArray[i]);
             }
 
-            return ulongReferenceNumberArray;
+            return uintReferenceNumberArray;
         }
     }
 

@@ -97,7 +97,7 @@ namespace PELMEVEL.Cardio.General
         /// <summary>
         /// Every message goes through the one logger named after this class.
         /// </summary>
-        public static void DoLog(EMessageLevel msgLevel, string progress)
+        public static void DoLog(EMessageLevel msgLevel, string message)
         {
             lock (_syncLog)
             {
@@ -135,7 +135,7 @@ namespace PELMEVEL.Cardio.General
 
                 // Passing this type as the boundary makes log4net report the caller as the
                 // location.
-                logger.Logger.Log(MethodBase.GetCurrentMethod().DeclaringType, level, progress, null);
+                logger.Logger.Log(MethodBase.GetCurrentMethod().DeclaringType, level, message, null);
             }
         }
     }
