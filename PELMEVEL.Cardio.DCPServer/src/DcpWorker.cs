@@ -163,9 +163,9 @@ namespace PELMEVEL.Cardio.DCPServer {
 						if (dcpE.IsFatal)
 							throw;
 						StringBuilder sb = new StringBuilder();
-						sb.AppendLine($"Non-Fatal exception thrown in DCP Server");
-						sb.AppendLine($"{dcpE.Message}");
-						sb.AppendLine($"DcpServer continues");
+						sb.AppendLine("Non-Fatal exception thrown in DCP Server");
+						sb.AppendLine(dcpE.Message);
+						sb.AppendLine("DcpServer continues");
 
 						ReportWarning(sb.ToString());	// Report but don't exit
 					}

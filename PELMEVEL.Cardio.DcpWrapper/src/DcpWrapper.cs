@@ -377,7 +377,7 @@ namespace PELMEVEL.Cardio.DcpWrapper {
         // Monitor locks are re-entrant on the same thread.
         if (RequestToSendTestsHandler != null) {
           try {
-            RequestToSendTestsHandler (site, numberOfTests, sizeOfNextTest, (DataFormatType)nextTestFormatType, (PatientTestInfo)testInfo);
+            RequestToSendTestsHandler (site, numberOfTests, sizeOfNextTest, nextTestFormatType, testInfo);
           } catch (Exception e) { returnCode = (DcpStatus)e.ReportFault (); }
         } else
           returnCode = SendNotImplementedFault ("RequestToSendTests");
@@ -426,7 +426,7 @@ namespace PELMEVEL.Cardio.DcpWrapper {
         var returnCode = DcpStatus.OK;
         if (SendTestHandler != null) {
           try {
-            SendTestReply reply = SendTestHandler (site, (DataFormatType)nextTestFormatType, (PatientTestInfo)testInfo, fileName, priority, (bool)ignoreDuplicate, (Byte[])testData);
+            SendTestReply reply = SendTestHandler (site, nextTestFormatType, testInfo, fileName, priority, (bool)ignoreDuplicate, testData);
             // The managed reply is converted into the native reply struct through an explicit
             // conversion, and the out parameter is assigned on every path, as C# requires before
             // returning to native code.
@@ -485,7 +485,7 @@ namespace PELMEVEL.Cardio.DcpWrapper {
         var returnCode = DcpStatus.OK;
         if (RequestToSendMultifileTestHandler != null) {
           try {
-            testUniqueId = RequestToSendMultifileTestHandler (site, numberOfTests, nextTestTotalSize, nextTestPriority, (bool)nextTestIgnoreDuplicate, (PatientTestInfo)testInfo);
+            testUniqueId = RequestToSendMultifileTestHandler (site, numberOfTests, nextTestTotalSize, nextTestPriority, (bool)nextTestIgnoreDuplicate, testInfo);
           } catch (Exception e) {
             returnCode = (DcpStatus)e.ReportFault ();
             // A null unique id goes back to the library whenever the handler throws or is missing.
@@ -539,7 +539,7 @@ namespace PELMEVEL.Cardio.DcpWrapper {
         var returnCode = DcpStatus.OK;
         if (RequestToSendMultifileTestFileHandler != null) {
           try {
-            testUniqueId = RequestToSendMultifileTestFileHandler (site, nextTestUniqueId, nextFileSize, nextFileNumber, (DataFormatType)nextTestFormatType);
+            testUniqueId = RequestToSendMultifileTestFileHandler (site, nextTestUniqueId, nextFileSize, nextFileNumber, nextTestFormatType);
           } catch (Exception e) {
             returnCode = (DcpStatus)e.ReportFault ();
             testUniqueId = null;
@@ -594,7 +594,7 @@ namespace PELMEVEL.Cardio.DcpWrapper {
         var returnCode = DcpStatus.OK;
         if (SendMultifileTestFileHandler != null) {
           try {
-            var reply = SendMultifileTestFileHandler (site, testUniqueId, fileName, fileTitle, fileNumber, (bool)isLastFile, (DataFormatType)formatType, (Byte[])testData);
+            var reply = SendMultifileTestFileHandler (site, testUniqueId, fileName, fileTitle, fileNumber, (bool)isLastFile, formatType, testData);
             sendMultifileTestFileReply = (DcpSendMultifileTestFileReply)reply;
           } catch (Exception e) {
             returnCode = (DcpStatus)e.ReportFault ();
@@ -811,7 +811,7 @@ namespace PELMEVEL.Cardio.DcpWrapper {
     /// </summary>
     /// <param name="timeout">Seconds.</param>
     public static void SetAcceptTimeoutSecs (Int32 timeout) {
-      UnsafeNativeMethods.dcpSetAcceptTimeout (_dcpContext.Context, (Int32)timeout);
+      UnsafeNativeMethods.dcpSetAcceptTimeout (_dcpContext.Context, timeout);
     }
 
 

@@ -100,7 +100,7 @@ namespace PELMEVEL.Cardio.DcpWrapper
             {
                 Major = (ushort)version.Major,
                 Minor = (ushort)version.Minor,
-                Subminor = version.Build >= 0 ? (ushort?)version.Build : (ushort?)null
+                Subminor = version.Build >= 0 ? (ushort?)version.Build : null
             };
         }
 
@@ -111,7 +111,7 @@ namespace PELMEVEL.Cardio.DcpWrapper
         {
             return dcpVersion.Subminor == null
                 ? new Version(dcpVersion.Major, dcpVersion.Minor ?? 0)
-                : new Version(dcpVersion.Major, dcpVersion.Minor ?? 0, (int)dcpVersion.Subminor.Value);
+                : new Version(dcpVersion.Major, dcpVersion.Minor ?? 0, dcpVersion.Subminor.Value);
         }
     }
 
