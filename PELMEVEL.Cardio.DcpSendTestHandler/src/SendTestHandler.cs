@@ -651,7 +651,7 @@ namespace PELMEVEL.Cardio.DcpSendTestHandler
         {
             // A new GUID per record means repeated sends of the same test never share an ID or a
             // file name.
-            var ecgTest = new SentEcgTest()
+            return new SentEcgTest()
             {
                 EcgTestId = Guid.NewGuid(),
                 PatientId = string.IsNullOrWhiteSpace(dcpPatientInfo.PatientId.ID) ? string.Empty : dcpPatientInfo.PatientId.ID,
@@ -668,8 +668,6 @@ namespace PELMEVEL.Cardio.DcpSendTestHandler
                 TestSubType = dcpPatientInfo.SubType,
                 PlacersOrderNumber = string.Empty
             };
-
-            return ecgTest;
         }
 
         private static void AddTest(SentEcgTest testDetl)

@@ -89,7 +89,7 @@ namespace PELMEVEL.Cardio.DcpWrapper
             // Only three given names fit the native struct, so any beyond the third are dropped.
             // For example, four names are sent as three with NumberOfGivenNames set to 3.
             var givenNamesCount = Math.Min(patientTestInfo.PatientName.GivenNames.Count, 3);
-            var dcpPatientTestInfoType = new DcpPatientTestInfo
+            return new DcpPatientTestInfo
             {
                 PatientId = patientTestInfo.PatientId.ID,
                 Authority = patientTestInfo.PatientId.Authority,
@@ -109,8 +109,6 @@ namespace PELMEVEL.Cardio.DcpWrapper
 
                 TestId = patientTestInfo.TestId,
             };
-
-            return dcpPatientTestInfoType;
         }
 
         /// <summary>
@@ -119,7 +117,7 @@ namespace PELMEVEL.Cardio.DcpWrapper
         /// </summary>
         public static implicit operator PatientTestInfo(DcpPatientTestInfo dcpInfo)
         {
-            var info = new PatientTestInfo
+            return new PatientTestInfo
             {
                 PatientId = new PatientId(dcpInfo.PatientId, dcpInfo.Authority),
 
@@ -133,8 +131,6 @@ namespace PELMEVEL.Cardio.DcpWrapper
 
                 TestId = dcpInfo.TestId,
             };
-
-            return info;
         }
 
         public override string ToString()

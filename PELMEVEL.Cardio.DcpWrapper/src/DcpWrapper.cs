@@ -173,8 +173,7 @@ namespace PELMEVEL.Cardio.DcpWrapper {
     /// </summary>
     /// <param name="attrCode">The attribute code.</param>
     private static int GetRootInt (DcpAttr attrCode) {
-      int value = UnsafeNativeMethods.dcpGetInt (_dcpContext.Context, DcpAttributeObject.Root, attrCode);
-      return value;
+      return UnsafeNativeMethods.dcpGetInt (_dcpContext.Context, DcpAttributeObject.Root, attrCode);
     }
 
 
@@ -193,8 +192,7 @@ namespace PELMEVEL.Cardio.DcpWrapper {
     /// </summary>
     /// <param name="attrCode">The attribute code.</param>
     private static int GetInt (DcpAttr attrCode) {
-      int value = UnsafeNativeMethods.dcpGetInt (_dcpContext.Context, DcpAttributeObject.DeviceInstance, attrCode);
-      return value;
+      return UnsafeNativeMethods.dcpGetInt (_dcpContext.Context, DcpAttributeObject.DeviceInstance, attrCode);
     }
 
 
@@ -216,8 +214,7 @@ namespace PELMEVEL.Cardio.DcpWrapper {
       IntPtr textPtr = UnsafeNativeMethods.dcpGetStr (_dcpContext.Context, DcpAttributeObject.DeviceInstance, attrCode);
       // The string is copied out as ANSI. The wrapper does not free the native pointer, because
       // the library keeps ownership of it.
-      string text = textPtr.PtrToString (MarshaledStringFormat.Ansi);
-      return text;
+      return textPtr.PtrToString (MarshaledStringFormat.Ansi);
     }
 
 
@@ -957,8 +954,7 @@ namespace PELMEVEL.Cardio.DcpWrapper {
       // The managed error code is mapped to the library's subcode before the fault is raised. The
       // status returned here also becomes the callback return value when sent through
       // SendNotImplementedFault.
-      DcpStatus status = UnsafeNativeMethods.dcpFault (_dcpContext.Context, faultOrigin, faultReason, errorCode.ToSubcode (), faultDetail);
-      return status;
+      return UnsafeNativeMethods.dcpFault (_dcpContext.Context, faultOrigin, faultReason, errorCode.ToSubcode (), faultDetail);
     }
 
 
@@ -971,9 +967,8 @@ namespace PELMEVEL.Cardio.DcpWrapper {
       // Missing handlers are reported as a receiver-side fault with the ClientItemNotImplemented
       // code. The routine name makes up the fault reason text, for example "SendTest not
       // implemented."
-      DcpStatus status = DcpFault (DcpErrorOrigin.Receiver, routineName + " not implemented.",
-                                   DcpErrorCode.ClientItemNotImplemented, null);
-      return status;
+      return DcpFault (DcpErrorOrigin.Receiver, routineName + " not implemented.",
+                       DcpErrorCode.ClientItemNotImplemented, null);
     }
 
   }

@@ -89,8 +89,7 @@ namespace PELMEVEL.Cardio.DcpWrapper
 
         public static IntPtr ToUnmanagedMemory<T>(this T? structure) where T : struct {
             // A null value maps to a zero pointer and allocates nothing.
-            IntPtr buffer = structure.HasValue ? structure.Value.ToUnmanagedMemory() : IntPtr.Zero;
-            return buffer;
+            return structure.HasValue ? structure.Value.ToUnmanagedMemory() : IntPtr.Zero;
         }
 
         public static IntPtr ToUnmanagedMemory<T>(this T structure) where T : struct
@@ -202,8 +201,7 @@ namespace PELMEVEL.Cardio.DcpWrapper
             if (ptr == IntPtr.Zero) {
                 return null;
             }
-            T value = ptr.ToStruct<T>();
-            return value;
+            return ptr.ToStruct<T>();
         }
 
 		/// <summary>
@@ -215,20 +213,16 @@ namespace PELMEVEL.Cardio.DcpWrapper
 			T converted = default(T);
 			if (obj != null) {
 				Type objType = obj.GetType();
-				try {
-					if (typeof(T).IsValueType) {
-						if (typeof(T) == objType) {
-							converted = (T)obj;
-						} else if (typeof(T).IsEnum) {
-							converted = (T)Enum.ToObject(typeof(T), obj);
-						} else {
-							converted = (T)Convert.ChangeType(obj, typeof(T));
-						}
-					} else {
+				if (typeof(T).IsValueType) {
+					if (typeof(T) == objType) {
 						converted = (T)obj;
+					} else if (typeof(T).IsEnum) {
+						converted = (T)Enum.ToObject(typeof(T), obj);
+					} else {
+						converted = (T)Convert.ChangeType(obj, typeof(T));
 					}
-				} catch (Exception) {
-					throw;
+				} else {
+					converted = (T)obj;
 				}
 			}
 			return converted;

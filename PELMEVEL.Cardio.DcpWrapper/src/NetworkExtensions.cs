@@ -37,8 +37,7 @@ namespace PELMEVEL.Cardio.DcpWrapper
 		}
 
 		public static bool IsMacAddress(this string address) {
-			bool result = !string.IsNullOrEmpty(address) && MacAddressRegex.IsMatch(address);
-			return result;
+			return !string.IsNullOrEmpty(address) && MacAddressRegex.IsMatch(address);
 		}
 
 		public static bool IsActiveNetworkInterface(this string macAddress) {

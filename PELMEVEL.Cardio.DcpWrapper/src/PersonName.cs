@@ -66,8 +66,7 @@ namespace PELMEVEL.Cardio.DcpWrapper
                 throw new ArgumentOutOfRangeException("numberOfGivenNames");
             }
 
-            List<string> result = givenNames.Take(numberOfGivenNames).ToList();
-            return result;
+            return givenNames.Take(numberOfGivenNames).ToList();
         }
 
     }

@@ -29,13 +29,11 @@ namespace PELMEVEL.Cardio.DcpWrapper
 
         public static implicit operator SendTestReply(DcpSendTestReply dcpReply)
         {
-            var reply = new SendTestReply
+            return new SendTestReply
             {
                 TrackingCode = dcpReply.TrackingCode,
                 TrackingCodeType = dcpReply.TrackingCodeType
             };
-
-            return reply;
         }
     }
 }

@@ -261,7 +261,7 @@ namespace PELMEVEL.Cardio.DcpWrapper
         /// </summary>
         public static implicit operator OrderId(DcpOrderId dcpOrderId)
         {
-            var orderId = new OrderId
+            return new OrderId
             {
                 ReferenceNumber = dcpOrderId.ReferenceNumber.ToNullableStruct<uint>(), 
                 PatientId = new PatientId {
@@ -271,8 +271,6 @@ namespace PELMEVEL.Cardio.DcpWrapper
                 VisitId = dcpOrderId.VisitId.PtrToString(MarshaledStringFormat.Ansi),
                 RequestorOrderId = dcpOrderId.RequestorOrderId.PtrToString(MarshaledStringFormat.Ansi)
             };
-
-            return orderId;
         }
     }
 
